@@ -1,0 +1,6 @@
+using Microsoft.Extensions.Options;
+
+namespace FENVOZO.Infrastructure.Services;
+
+[OptionsValidator]
+public partial class MailOptionsValidator : IValidateOptions<MailOptions>;

@@ -1,0 +1,6 @@
+using Microsoft.Extensions.Options;
+
+namespace FENVOZO.Infrastructure.Services.Sms;
+
+[OptionsValidator]
+public partial class BeelineOptionsValidator : IValidateOptions<BeelineOptions>;

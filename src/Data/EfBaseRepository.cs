@@ -32,7 +32,7 @@ public class EfBaseRepository<T, TContext> : IBaseRepository<T> where T : class,
 
     public virtual async Task<T?> FirstOrDefault(ISpecification<T> spec = null)
     {
-        return await Query<T>(spec, withPaging: false).FirstOrDefaultAsync();
+        return await Query(spec, withPaging: false).FirstOrDefaultAsync();
     }
 
     public virtual async Task<TOutput?> FirstOrDefault<TOutput>(ISpecification<TOutput> spec = null) where TOutput : class
@@ -47,7 +47,7 @@ public class EfBaseRepository<T, TContext> : IBaseRepository<T> where T : class,
 
     public virtual async Task<List<T>> List(ISpecification<T> spec = null)
     {
-        return await Query<T>(spec).ToListAsync();
+        return await Query(spec).ToListAsync();
     }
 
     public virtual async Task<List<TOutput>> List<TOutput>(ISpecification<TOutput> spec = null) where TOutput : class
@@ -72,7 +72,7 @@ public class EfBaseRepository<T, TContext> : IBaseRepository<T> where T : class,
 
     public virtual async Task<int> Count(ISpecification<T> spec = null)
     {
-        return await Query<T>(spec, withPaging: false).CountAsync();
+        return await Query(spec, withPaging: false).CountAsync();
     }
 
     public virtual async Task<int> Count<TOutput>(ISpecification<TOutput> spec = null) where TOutput : class
@@ -119,7 +119,7 @@ public class EfBaseRepository<T, TContext> : IBaseRepository<T> where T : class,
 
     public virtual async Task<bool> Any(ISpecification<T> spec = null)
     {
-        return await Query<T>(spec, withPaging: false).AnyAsync();
+        return await Query(spec, withPaging: false).AnyAsync();
     }
 
     public virtual async Task<bool> Any<TOutput>(ISpecification<TOutput> spec = null) where TOutput: class

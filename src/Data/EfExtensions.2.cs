@@ -74,6 +74,15 @@ public static partial class EfExtensions
         return services;
     }
 
+    /// <summary>
+    /// The first context recorded by AddEfRepositories that is a T.
+    /// </summary>
+    public static T GetDbContext<T>(IServiceProvider services) where T : DbContext
+        => (T)services.GetRequiredService(_dbTypes.First(typeof(T).IsAssignableFrom));
+
+    public static IEnumerable<DbContext> GetDbContexts(IServiceProvider services)
+        => _dbTypes.Select(services.GetRequiredService).OfType<DbContext>();
+
     public static async Task<bool> MigrateDb(this IServiceProvider services, TimeSpan? timeout = default, params Type[] contexts)
     {
         using var scope = services.CreateScope();

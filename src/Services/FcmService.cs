@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using FENVOZO.Analyzers;
 using Google.Apis.Auth.OAuth2;
+using FirebaseAdmin;
 using FirebaseAdmin.Messaging;
 using System.Text.Json;
 using Microsoft.Extensions.Hosting;

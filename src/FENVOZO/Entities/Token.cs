@@ -14,7 +14,7 @@ public class Token : IEntity
 }
 
 [PrimaryKey(nameof(Id), nameof(Language))]
-public class LocalizedToken
+public class LocalizedToken : IBaseEntity
 {
     /// <summary>The Id of the token it translates.</summary>
     public int Id { get; set; }

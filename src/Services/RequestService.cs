@@ -27,7 +27,8 @@ public class RequestService(IHttpClientFactory clientFactory, ISerializer serial
             using var response = await Run(request, formData, content);
             request.StatusCode = (int) response.StatusCode;
             if (typeof(T) == typeof(bool)) return (T) (object) response.IsSuccessStatusCode;
-            if (typeof(T) == typeof(Stream)) return (T) (object) await response.Content.ReadAsStreamAsync();
+            // The response is disposed on return, so the stream holds a copy of its content.
+            if (typeof(T) == typeof(Stream)) return (T) (object) new MemoryStream(await response.Content.ReadAsByteArrayAsync());
             var requestResponse = await response.Content.ReadAsStringAsync();
             request.Response = requestResponse;
             if (string.IsNullOrEmpty(request.Response))

@@ -12,7 +12,7 @@ namespace FENVOZO.Infrastructure.Services
 {
     public class ImageService : IImageService
     {
-        readonly static string MagickPath = Path.Combine(AppContext.BaseDirectory, "Utils\\ImageMagick");
+        readonly static string MagickPath = Path.Combine(AppContext.BaseDirectory, "Utils", "ImageMagick");
         readonly static string MagickExe = Path.Combine(MagickPath, "magick.exe");
         private readonly ILogger<ImageService> _logger;
         readonly IFileService _files;

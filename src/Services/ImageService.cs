@@ -107,7 +107,7 @@ namespace FENVOZO.Infrastructure.Services
 
         public async Task Convert(string srcPath, string dstPath, int quality)
         {
-            var ext = Path.GetExtension(dstPath);
+            var ext = Path.GetExtension(dstPath).TrimStart('.');
             var isLossless = quality == 100;
             // At quality 100 the lossless define is set and no -quality option is passed.
             var optQuality = !isLossless ? $" -quality {quality}%" : string.Empty;

@@ -76,6 +76,7 @@ public class DataTests(DataFixture fixture) : IClassFixture<DataFixture>, IDispo
         Assert.Equal(5m, await Products.Sum(spec, x => x.Price));
         Assert.Equal(3m, await Products.Max<decimal>(spec, x => x.Price));
         Assert.Equal("d2-1", (await Products.FirstOrDefault(new Specification<Product> { OrderByString = "Price" }.Where(x => x.Name.StartsWith("d2-"))))!.Name);
+        Assert.Equal("d2-4", (await Products.FirstOrDefault(new Specification<Product> { OrderByString = "Nope" }.Where(x => x.Name.StartsWith("d2-"))))!.Name);
         Assert.Equal("d2-4", (await Products.FirstOrDefault<ProductDto>(added[3].Id))!.Name);
         Assert.True(await Products.Any(added[0].Id));
         Assert.False(await Products.Any(Named("d2-").Where(x => x.Price > 4)));

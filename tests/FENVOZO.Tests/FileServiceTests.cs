@@ -120,6 +120,8 @@ public class FileServiceTests : IDisposable
         Assert.Equal("/files/img/a.{ext}", await Images.Convert("/files/img/a.png", 80, ImageTypes.Jpg, ImageTypes.Webp));
         Assert.Equal("jpeg", await Images.Format(png.Replace(".png", ".jpg")));
         Assert.Equal("webp", await Images.Format(png.Replace(".png", ".webp")));
+        await Images.Convert(png, png.Replace(".png", "-lossless.webp"), 100);
+        Assert.Equal(["VP8 ", "VP8L"], new[] { ".webp", "-lossless.webp" }.Select(x => Encoding.ASCII.GetString(File.ReadAllBytes(png.Replace(".png", x))[12..16])));
         Assert.Equal("/files/img/a.png", await Images.Convert("/files/img/a.png", 101, ImageTypes.Jpg));
     }
 

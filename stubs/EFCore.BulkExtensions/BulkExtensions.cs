@@ -37,8 +37,8 @@ public static class DbContextBulkExtensions
         {
             var row = Expression.Parameter(typeof(T));
             var match = matchBy
-                .Select(name => (Expression)Expression.Equal(Expression.Property(row, name),
-                    Expression.Constant(typeof(T).GetProperty(name)!.GetValue(entity), typeof(T).GetProperty(name)!.PropertyType)))
+                .Select(name => Expression.Property(row, name))
+                .Select(x => (Expression)Expression.Equal(x, Expression.Constant(((System.Reflection.PropertyInfo)x.Member).GetValue(entity), x.Type)))
                 .Aggregate(Expression.AndAlso);
             var existing = await context.Set<T>().FirstOrDefaultAsync(Expression.Lambda<Func<T, bool>>(match, row));
 

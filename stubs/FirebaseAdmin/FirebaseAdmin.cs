@@ -62,10 +62,7 @@ namespace FirebaseAdmin.Messaging
         public string? Body { get; set; }
     }
 
-    public class WebpushConfig
-    {
-        public IReadOnlyDictionary<string, string>? Headers { get; set; }
-    }
+    public class WebpushConfig;
 
     public class AndroidConfig
     {
@@ -114,8 +111,6 @@ namespace FirebaseAdmin.Messaging
     public class BatchResponse(IReadOnlyList<SendResponse> responses)
     {
         public IReadOnlyList<SendResponse> Responses { get; } = responses;
-        public int SuccessCount => Responses.Count(x => x.IsSuccess);
-        public int FailureCount => Responses.Count - SuccessCount;
     }
 
     public class TopicManagementResponse(int successCount, int failureCount)

@@ -26,9 +26,9 @@ public class FileService(IHttpClientFactory clientFactory, IHostEnvironment env,
     {
       var url = GetUrl(remoteUrl, folder, fileName);
       using var stream = await http.GetStreamAsync(remoteUrl);
-      await using var fileStream = new FileStream(MapPath(url), FileMode.OpenOrCreate);
+      await using var fileStream = new FileStream(MapPath(url), FileMode.Create);
       await stream.CopyToAsync(fileStream);
-      Delete(oldUrl);
+      if (oldUrl != url) Delete(oldUrl);
       return url;
     }
     catch (Exception ex)
@@ -56,10 +56,10 @@ public class FileService(IHttpClientFactory clientFactory, IHostEnvironment env,
     {
       var url = GetUrl(formFile.FileName, folder, fileName);
 
-      using (var fileStream = new FileStream(MapPath(url), FileMode.OpenOrCreate))
+      using (var fileStream = new FileStream(MapPath(url), FileMode.Create))
         await formFile.CopyToAsync(fileStream);
 
-      Delete(oldUrl);
+      if (oldUrl != url) Delete(oldUrl);
 
       return url;
     }

@@ -44,7 +44,7 @@ public static class DbContextBulkExtensions
 
             if (existing is null)
             {
-                context.Add(entity);
+                context.Entry(entity).State = EntityState.Added; // the row alone, not its graph
                 tracked.Add(entity);
                 continue;
             }

@@ -142,6 +142,8 @@ public class GatewayHandler(GatewayOutbox outbox) : DelegatingHandler
 
         var request = JsonNode.Parse(body)!;
         var from = (string?)request["options"]?["from"]?["sms_address"];
+        if (request["messages"]!.AsArray().Any(x => !Given((string?)x!["content"]?["text"]) || x["recipient"]!.AsArray().Any(r => !Given((string?)r!["msisdn"]))))
+            return Reply(new JsonObject { ["code"] = 400, ["message"] = "msisdn and text are required" }, HttpStatusCode.BadRequest);
         var results = new JsonArray();
         foreach (var message in request["messages"]!.AsArray())
         foreach (var recipient in message!["recipient"]!.AsArray())

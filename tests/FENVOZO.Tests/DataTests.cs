@@ -132,6 +132,13 @@ public class DataTests(DataFixture fixture) : IClassFixture<DataFixture>, IDispo
         await Products.BulkUpdate([existing, new Product { Name = "d4-new", Price = 8 }], propertiesToExclude: ["Name"]);
 
         Assert.Equal(["d4-1:7", "d4-new:8"], (await Products.List(Named("d4-").OrderBy(x => x.Name))).Select(x => $"{x.Name}:{x.Price}"));
+
+        var product = new Product { Name = "d4-token", NameToken = new Token { LocalizedTokens = [new LocalizedToken { Language = "en", Text = "Tea" }] } };
+        await Products.BulkUpdate([product]);
+        var loaded = await Load(product.Id);
+        loaded.Price = 9;
+        await Products.Update(loaded);
+        Assert.Equal(9, (await Load(product.Id)).Price);
     }
 
     [Fact]

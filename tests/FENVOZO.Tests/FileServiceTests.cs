@@ -45,6 +45,8 @@ public class FileServiceTests : IDisposable
         return url;
     }
 
+    private string Read(string url) => File.ReadAllText(Files.MapPath(url));
+
     private static FormFile Upload(string name, string text)
         => new(new MemoryStream(Encoding.UTF8.GetBytes(text)), 0, text.Length, "file", name) { Headers = new HeaderDictionary() };
 
@@ -55,13 +57,19 @@ public class FileServiceTests : IDisposable
     {
         await using var server = await LocalServer.Start(app => app.MapGet("/photo.png", () => "remote body"));
 
-        var remote = await Files.Update(null, server.Url + "/photo.png", "up");
+        var remote = await Files.Update(null, server.Url + "/photo.png?v=2", "up");
         Assert.Matches("^/files/up/[0-9a-f]{32}\\.png$", remote);
-        Assert.Equal("remote body", File.ReadAllText(Files.MapPath(remote!)));
+        Assert.Equal("remote body", Read(remote!));
 
         var uploaded = await Files.Update<IFormFile>(remote, Upload("a.txt", "upload"), "up", "named.txt");
         Assert.Equal("/files/up/named.txt", uploaded);
         Assert.Equal(["named.txt"], Names("up"));
+
+        Write(uploaded!, "much longer old text");
+        Assert.Equal(uploaded, await Files.Update(uploaded, server.Url + "/photo.png", "up", "named.txt"));
+        Assert.Equal("remote body", Read(uploaded));
+        Assert.Equal(uploaded, await Files.Update<IFormFile>(uploaded, Upload("b.txt", "again"), "up", "named.txt"));
+        Assert.Equal("again", Read(uploaded));
 
         Assert.Equal(uploaded, await Files.Update<IFormFile>(uploaded, Upload("b.txt", ""), "up"));
         Assert.Equal(uploaded, await Files.Update(uploaded, server.Url + "/missing.png", "up"));

@@ -142,15 +142,14 @@ public class GatewayHandler(GatewayOutbox outbox) : DelegatingHandler
 
         var request = JsonNode.Parse(body)!;
         var from = (string?)request["options"]?["from"]?["sms_address"];
-        if (request["messages"]!.AsArray().Any(x => !Given((string?)x!["content"]?["text"]) || x["recipient"]!.AsArray().Any(r => !Given((string?)r!["msisdn"]))))
+        var sms = request["messages"]!.AsArray()
+            .SelectMany(message => message!["recipient"]!.AsArray().Select(recipient => (Phone: (string?)recipient!["msisdn"], Text: (string?)message["content"]?["text"])))
+            .ToList();
+        if (sms.Any(x => !Given(x.Phone, x.Text)))
             return Reply(new JsonObject { ["code"] = 400, ["message"] = "msisdn and text are required" }, HttpStatusCode.BadRequest);
         var results = new JsonArray();
-        foreach (var message in request["messages"]!.AsArray())
-        foreach (var recipient in message!["recipient"]!.AsArray())
-        {
-            var phone = (string)recipient!["msisdn"]!;
-            results.Add(new JsonObject { ["internal_id"] = Keep("mts", phone, (string)message["content"]!["text"]!, from), ["msisdn"] = phone });
-        }
+        foreach (var (phone, text) in sms)
+            results.Add(new JsonObject { ["internal_id"] = Keep("mts", phone!, text!, from), ["msisdn"] = phone });
         return Reply(new JsonObject { ["messages"] = results });
     }
 

@@ -11,13 +11,19 @@ public class SemaphoreLockService : ILockService
     {
         var semaphore = Locks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
         await semaphore.WaitAsync();
-        return new SemaphoreLock(key, semaphore);
+        // The last holder took this semaphore out on release: hold the key with it, unless another caller has
+        // put a new one in meanwhile; then wait for that one.
+        if (Locks.GetOrAdd(key, semaphore) == semaphore)
+            return new SemaphoreLock(key, semaphore);
+        semaphore.Release();
+        return await Acquire(key);
     }
 
-    public async Task<IAsyncDisposable?> TryAcquire(string key)
+    public Task<IAsyncDisposable?> TryAcquire(string key)
     {
-        var result = Locks.ContainsKey(key) ? null : await Acquire(key);
-        return result;
+        var semaphore = new SemaphoreSlim(0, 1);
+        var result = Locks.TryAdd(key, semaphore) ? new SemaphoreLock(key, semaphore) : null;
+        return Task.FromResult<IAsyncDisposable?>(result);
     }
     
     private class SemaphoreLock : IAsyncDisposable
@@ -33,10 +39,10 @@ public class SemaphoreLockService : ILockService
 
         public ValueTask DisposeAsync()
         {
-            _semaphore.Release();
+            // Taken out while still held, so that no caller can take it after the release beside a new one.
+            Locks.TryRemove(new KeyValuePair<object, SemaphoreSlim>(_key, _semaphore));
             
-            if (_semaphore.CurrentCount == 1)
-                Locks.TryRemove(_key, out _);
+            _semaphore.Release();
             
             return ValueTask.CompletedTask;
         }

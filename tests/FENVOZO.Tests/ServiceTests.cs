@@ -48,6 +48,20 @@ public class ServiceTests
         var again = await locks.TryAcquire(key);
         Assert.NotNull(again);
         await again.DisposeAsync();
+
+        var inside = 0;
+        var overlap = false;
+        await Task.WhenAll(Enumerable.Range(0, 2).Select(_ => Task.Run(async () =>
+        {
+            for (var i = 0; i < 200000 && !overlap; i++)
+            {
+                await using var held = await locks.Acquire(key);
+                overlap |= Interlocked.Increment(ref inside) > 1;
+                await Task.Yield();
+                Interlocked.Decrement(ref inside);
+            }
+        })));
+        Assert.False(overlap);
     }
 
     [Fact]

@@ -35,16 +35,15 @@ namespace FENVOZO.Infrastructure.Services
                     foreach (var size in sizes)
                     {
                         // Inserts the width before the extension, so "a.png" at 200 wide becomes
-                        // "a200.png". Replace hits every occurrence of the extension text, not
-                        // just the last.
-                        var dstPath = file.Replace(ext, size.Width.ToString() + ext);
+                        // "a200.png"; the folders of the path stay as they are.
+                        var dstPath = Path.ChangeExtension(file, null) + size.Width.ToString() + ext;
                         await Resize(file, dstPath, size);
                     }
                 }
                 var urlExt = url.FileExt();
                 // Returns a pattern like "photo*.jpg" standing for the sized variants, e.g.
                 // "photo200.jpg" for width 200.
-                return url.Replace(urlExt, "*" + urlExt);
+                return Path.ChangeExtension(url, null) + "*" + urlExt;
             }
             return url;
         }
@@ -59,14 +58,13 @@ namespace FENVOZO.Infrastructure.Services
                 {
                     foreach (var type in types)
                     {
-                        var fileExt = file.FileExt();
-                        var x = file.Replace(fileExt, "." + type.ToString().ToLower());
+                        var x = Path.ChangeExtension(file, "." + type.ToString().ToLower());
                         await Convert(file, x, quality);
                     }
                 }
                 // Returns the url with its extension swapped for ".{ext}" so callers can pick any
                 // generated format.
-                return url.Replace(url.FileExt(), ".{ext}");
+                return Path.ChangeExtension(url, ".{ext}");
             }
             return url;
         }
@@ -75,19 +73,19 @@ namespace FENVOZO.Infrastructure.Services
         {
             // The trailing ^ fills the box at minimum, then -extent crops centered to exactly
             // Width x Height; transparent background pads any gap.
-            await RunProcess($@"""{path}"" -define registry:temporary-path={MagickPath} -background none -resize {size.Width}x{size.Height}^ -gravity center -extent {size.Width}x{size.Height} ""{dstPath}""");
+            await RunProcess($@"""{path}"" -define registry:temporary-path={MagickPath} -background none -resize {size.Width}x{size.Height}^ -gravity center -extent {size.Width}x{size.Height} ""{dstPath}""", true);
         }
 
         public async Task Scale(string srcPath, string dstPath, int maxWidth, int maxHeight, int? quality = null)
         {
             var optQuality = quality.HasValue ? $"-quality {quality.Value}%" : string.Empty;
             // The > flag only shrinks images larger than the bounds; smaller ones keep their size.
-            await RunProcess($@"""{srcPath}"" -define registry:temporary-path={MagickPath} {optQuality} -resize {maxWidth}x{maxHeight}> ""{dstPath}""");
+            await RunProcess($@"""{srcPath}"" -define registry:temporary-path={MagickPath} {optQuality} -resize {maxWidth}x{maxHeight}> ""{dstPath}""", true);
         }
 
         public async Task<Size> Size(string srcPath)
         {
-            var size = await RunProcess(@"identify -format ""%[fx:w]x%[fx:h]"" """ + srcPath + "\"");
+            var size = await RunProcess(@"identify -format ""%[fx:w]x%[fx:h]"" """ + srcPath + "[0]\"");
             var split = size.Split('x', StringSplitOptions.RemoveEmptyEntries);
             // Output not shaped like "WxH" yields Size.Empty; int.Parse still throws on
             // non-numeric parts.
@@ -101,7 +99,7 @@ namespace FENVOZO.Infrastructure.Services
             dstPathTempl = string.Format(dstPathTempl, "%[filename:tile]");
             await RunProcess
             (
-                $@"""{srcPath}"" -crop {tileWidth}x{tileHeight} -set filename:tile ""%[fx:page.x/{tileWidth}]_%[fx:page.y/{tileHeight}]"" +repage +adjoin -strip ""{dstPathTempl}"""
+                $@"""{srcPath}"" -crop {tileWidth}x{tileHeight} -set filename:tile ""%[fx:page.x/{tileWidth}]_%[fx:page.y/{tileHeight}]"" +repage +adjoin -strip ""{dstPathTempl}""", true
             );
         }
 
@@ -113,13 +111,13 @@ namespace FENVOZO.Infrastructure.Services
             var optQuality = !isLossless ? $" -quality {quality}%" : string.Empty;
             await RunProcess
             (
-                $@"convert ""{srcPath}"" -define registry:temporary-path={MagickPath} -define {ext}:lossless={isLossless}{optQuality} -auto-orient ""{dstPath}"""
+                $@"convert ""{srcPath}"" -define registry:temporary-path={MagickPath} -define {ext}:lossless={isLossless}{optQuality} -auto-orient ""{dstPath}""", true
             );
         }
 
         public async Task<string> Format(string srcPath)
         {
-            var type = await RunProcess(@"identify -format ""%m"" """ + srcPath + "\"");
+            var type = await RunProcess(@"identify -format ""%m"" """ + srcPath + "[0]\"");
             return type.ToLowerInvariant();
         }
 
@@ -131,7 +129,7 @@ namespace FENVOZO.Infrastructure.Services
             return int.TryParse(value, out parsed) ? parsed : (int?)null;
         }
 
-        private async Task<string> RunProcess(string arguments)
+        private async Task<string> RunProcess(string arguments, bool writes = false)
         {
             using var proc = new System.Diagnostics.Process();
             proc.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
@@ -144,13 +142,17 @@ namespace FENVOZO.Infrastructure.Services
             proc.StartInfo.ErrorDialog = false;
             proc.StartInfo.CreateNoWindow = true;
             proc.Start();
-            // Stdout is drained before waiting so a full pipe cannot block the exit.
+            // Stdout and stderr are drained before waiting so a full pipe cannot block the exit.
+            var error = proc.StandardError.ReadToEndAsync();
             var output = await proc.StandardOutput.ReadToEndAsync();
             await proc.WaitForExitAsync();
-            // A failing exit code is only logged; callers still receive whatever stdout held,
-            // possibly empty.
+            // A failing exit code is logged; a call that writes a file then throws, and one that
+            // reads a value receives whatever stdout held, possibly empty.
             if (proc.ExitCode != 0)
-                _logger.LogError("{service} exception.{newLine}{error}", "ImageService", Environment.NewLine, await proc.StandardError.ReadToEndAsync());
+            {
+                _logger.LogError("{service} exception.{newLine}{error}", "ImageService", Environment.NewLine, await error);
+                if (writes) throw new InvalidOperationException(await error);
+            }
             return output;
         }
     }

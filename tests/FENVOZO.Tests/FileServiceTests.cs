@@ -131,6 +131,11 @@ public class FileServiceTests : IDisposable
         await Images.Convert(png, png.Replace(".png", "-lossless.webp"), 100);
         Assert.Equal(["VP8 ", "VP8L"], new[] { ".webp", "-lossless.webp" }.Select(x => Encoding.ASCII.GetString(File.ReadAllBytes(png.Replace(".png", x))[12..16])));
         Assert.Equal("/files/img/a.png", await Images.Convert("/files/img/a.png", 101, ImageTypes.Jpg));
+
+        Write("/files/bad/c.png", "not an image");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Images.Resize("/files/bad/c.png", new Size(10, 10)));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Images.Convert("/files/bad/c.png", 80, ImageTypes.Jpg));
+        Assert.Equal(["c.png"], Names("bad"));
     }
 
     [Fact]

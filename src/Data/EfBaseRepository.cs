@@ -147,7 +147,7 @@ public class EfBaseRepository<T, TContext> : IBaseRepository<T> where T : class,
         }
         finally
         {
-            foreach (var entry in _db.ChangeTracker.Entries().Where(x => x.State == EntityState.Unchanged))
+            foreach (var entry in _db.ChangeTracker.Entries().ToList())
             {
                 entry.State = EntityState.Detached;
             }
@@ -171,7 +171,7 @@ public class EfBaseRepository<T, TContext> : IBaseRepository<T> where T : class,
         }
         finally
         {
-            foreach (var entry in _db.ChangeTracker.Entries().Where(x => x.State == EntityState.Unchanged))
+            foreach (var entry in _db.ChangeTracker.Entries().ToList())
             {
                 entry.State = EntityState.Detached;
             }

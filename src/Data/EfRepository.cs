@@ -61,7 +61,7 @@ public class EfRepository<T, TId, TContext>(IServiceProvider services)
         }
         finally
         {
-            foreach (var x in _db.ChangeTracker.Entries().Where(x => x.State == EntityState.Unchanged))
+            foreach (var x in _db.ChangeTracker.Entries().ToList())
             {
                 x.State = EntityState.Detached;
             }
@@ -94,7 +94,7 @@ public class EfRepository<T, TId, TContext>(IServiceProvider services)
         }
         finally
         {
-            foreach (var x in _db.ChangeTracker.Entries().Where(x => x.State == EntityState.Unchanged))
+            foreach (var x in _db.ChangeTracker.Entries().ToList())
             {
                 x.State = EntityState.Detached;
             }
@@ -124,7 +124,7 @@ public class EfRepository<T, TId, TContext>(IServiceProvider services)
         }
         finally
         {
-            foreach (var x in _db.ChangeTracker.Entries().Where(x => x.State == EntityState.Unchanged))
+            foreach (var x in _db.ChangeTracker.Entries().ToList())
             {
                 x.State = EntityState.Detached;
             }

@@ -28,7 +28,7 @@ public class TokenRepository<TContext> : EfRepository<Token, TContext>,
     {
         foreach (var localized in token.LocalizedTokens.ToList())
         {
-            bool isNewEntity = string.IsNullOrEmpty(localized.Text);
+            bool isDeleted = string.IsNullOrEmpty(localized.Text);
             bool isNewToken = localized.Id == 0;
 
             if (isNewToken)
@@ -36,7 +36,7 @@ public class TokenRepository<TContext> : EfRepository<Token, TContext>,
                 localized.Id = token.Id;
             }
 
-            if (isNewToken && isNewEntity)
+            if (isNewToken && isDeleted)
             {
                 token.LocalizedTokens.Remove(localized);
             }
@@ -44,7 +44,7 @@ public class TokenRepository<TContext> : EfRepository<Token, TContext>,
             {
                 _db.Entry(localized).State = isNewToken
                     ? EntityState.Added
-                    : isNewEntity
+                    : isDeleted
                         ? EntityState.Deleted
                         : EntityState.Modified;
             }

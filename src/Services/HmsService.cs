@@ -133,12 +133,12 @@ public partial class HmsService(IRequestService requestService,
     {
         var results = new List<HmsResponse>();
 
-        var acccessToken = await Auth();
+        var accessToken = await Auth();
 
         // An empty list is returned and nothing is sent when the message has no tokens, no topic
         // and no condition, or when no access token could be obtained.
         if ((message.Token?.Any() != true && string.IsNullOrEmpty(message.Topic) && string.IsNullOrEmpty(message.Condition))
-         || string.IsNullOrEmpty(acccessToken))
+         || string.IsNullOrEmpty(accessToken))
         {
             return results;
         }
@@ -172,7 +172,7 @@ public partial class HmsService(IRequestService requestService,
                 {
                     Headers = new Dictionary<string, string>
                     {
-                        { "Authorization", $"Bearer {acccessToken}" }
+                        { "Authorization", $"Bearer {accessToken}" }
                     },
                     Params = new
                     {
@@ -231,9 +231,9 @@ public partial class HmsService(IRequestService requestService,
     {
         var results = new List<HmsTopicResponse>();
 
-        var acccessToken = await Auth();
+        var accessToken = await Auth();
 
-        if (string.IsNullOrEmpty(topic) || tokens.Any() != true || string.IsNullOrEmpty(acccessToken))
+        if (string.IsNullOrEmpty(topic) || tokens.Any() != true || string.IsNullOrEmpty(accessToken))
         {
             return results;
         }
@@ -254,7 +254,7 @@ public partial class HmsService(IRequestService requestService,
                 {
                     Headers = new Dictionary<string, string>
                     {
-                        { "Authorization", $"Bearer {acccessToken}" }
+                        { "Authorization", $"Bearer {accessToken}" }
                     },
                     Params = new HmsTopicRequest
                     {

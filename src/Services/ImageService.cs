@@ -58,8 +58,8 @@ namespace FENVOZO.Infrastructure.Services
                 {
                     foreach (var type in types)
                     {
-                        var x = Path.ChangeExtension(file, "." + type.ToString().ToLower());
-                        await Convert(file, x, quality);
+                        var dstPath = Path.ChangeExtension(file, "." + type.ToString().ToLower());
+                        await Convert(file, dstPath, quality);
                     }
                 }
                 // Returns the url with its extension swapped for ".{ext}" so callers can pick any

@@ -48,7 +48,7 @@ public class MailService : IMailService
     {
         // Ssl must be the name or number of a SecureSocketOptions member, e.g. StartTls or Auto,
         // matched case-sensitively; any other value makes every send return false without logging.
-        if (_options == null || !Enum.TryParse(_options.Value.Ssl, out MailKit.Security.SecureSocketOptions options))
+        if (_options == null || !Enum.TryParse(_options.Value.Ssl, out MailKit.Security.SecureSocketOptions socketOptions))
         {
             return false;
         }
@@ -90,7 +90,7 @@ public class MailService : IMailService
 
         try
         {
-            await client.ConnectAsync(_options.Value.Host, _options.Value.Port, options);
+            await client.ConnectAsync(_options.Value.Host, _options.Value.Port, socketOptions);
             await client.AuthenticateAsync(_options.Value.Username, _options.Value.Password);
             await client.SendAsync(message);
             await client.DisconnectAsync(true);

@@ -39,13 +39,13 @@ public class MtsService(IOptions<MtsOptions> options,
     public async Task<bool> SendAsync(string phone, string text)
     {
         phone = phone.Trim('+', ' ');
-        var privateCode = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{options.Value.Login}:{options.Value.Password}"));
+        var credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{options.Value.Login}:{options.Value.Password}"));
         
         var request = new ApiRequest(Url)
         {
             Headers = new Dictionary<string, string>
             {
-                { HeaderNames.Authorization, $"Basic {privateCode}" }
+                { HeaderNames.Authorization, $"Basic {credentials}" }
             },
             Params = new
             {

@@ -8,9 +8,7 @@ internal class EfPropertySetterBuilder<T> : PropertySetterBuilder<T>
 {
     public static void Build(UpdateSettersBuilder<T> builder, IUpdateSpecification<T> updateSpec)
     {
-        var setterBuilder = new EfPropertySetterBuilder<T>(builder);
-
-        setterBuilder.Apply(updateSpec);
+        new EfPropertySetterBuilder<T>(builder).Apply(updateSpec);
     }
     private readonly UpdateSettersBuilder<T> _builder;
 

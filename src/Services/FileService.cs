@@ -108,7 +108,7 @@ public class FileService(IHttpClientFactory clientFactory, IHostEnvironment env,
 
     if (string.IsNullOrEmpty(dir)) return [];
 
-    var pattern = url.Length + 1 <= keySeparator ? string.Empty : url[(keySeparator + 1)..].Replace("*", "*").Replace("{ext}", "*");
+    var pattern = url.Length + 1 <= keySeparator ? string.Empty : url[(keySeparator + 1)..].Replace("{ext}", "*");
 
     return new DirectoryInfo(dir).EnumerateFiles(pattern).Select(x => x.FullName).Where(IsInRoot).ToList();
   }

@@ -233,7 +233,7 @@ public partial class HmsService(IRequestService requestService,
 
         var accessToken = await Auth();
 
-        if (string.IsNullOrEmpty(topic) || tokens.Any() != true || string.IsNullOrEmpty(accessToken))
+        if (string.IsNullOrEmpty(topic) || !tokens.Any() || string.IsNullOrEmpty(accessToken))
         {
             return results;
         }
@@ -323,7 +323,7 @@ public partial class HmsService(IRequestService requestService,
             return condition;
         }
 
-        return TopicRegex().Replace(condition, "'dev-${topic}'");
+        return TopicRegex().Replace(condition, $"'{TopicDevPrefix}${{topic}}'");
     }
 
     /// <summary>

@@ -124,9 +124,8 @@ namespace FENVOZO.Infrastructure.Services
         public async Task<int?> ExifOrientation(string srcPath)
         {
             var value = await RunProcess(@"identify -format ""%[EXIF:Orientation]"" """ + srcPath + "\"");
-            int parsed;
             // Returns null when the image has no EXIF orientation or the output is not a number.
-            return int.TryParse(value, out parsed) ? parsed : (int?)null;
+            return int.TryParse(value, out var parsed) ? parsed : null;
         }
 
         private async Task<string> RunProcess(string arguments, bool writes = false)

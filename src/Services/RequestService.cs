@@ -29,8 +29,7 @@ public class RequestService(IHttpClientFactory clientFactory, ISerializer serial
             if (typeof(T) == typeof(bool)) return (T) (object) response.IsSuccessStatusCode;
             // The response is disposed on return, so the stream holds a copy of its content.
             if (typeof(T) == typeof(Stream)) return (T) (object) new MemoryStream(await response.Content.ReadAsByteArrayAsync());
-            var requestResponse = await response.Content.ReadAsStringAsync();
-            request.Response = requestResponse;
+            request.Response = await response.Content.ReadAsStringAsync();
             if (string.IsNullOrEmpty(request.Response))
                 return default(T?);
             if (typeof(T) == typeof(string))

@@ -47,7 +47,7 @@ public class BulksmsService(
         var respAttrs = response.Split(Separators, StringSplitOptions.RemoveEmptyEntries);
         if (respAttrs is not { Length: >= 2 })
         {
-            LogErrors(phone, response!, null); 
+            LogErrors(phone, response, null);
             return false;
         }
 
@@ -57,7 +57,7 @@ public class BulksmsService(
 
         if (!string.IsNullOrEmpty(error))
         {
-            LogErrors(phone, response!, error);
+            LogErrors(phone, response, error);
             return false;
         }
 
